@@ -351,7 +351,7 @@ namespace DataLayer
             {
                 Directory.CreateDirectory(picturesLocation);
             }
-            String path = picturesLocation + "\\" + strFileName;
+            String path = Path.Combine(picturesLocation, strFileName);
             Bitmap m = Bytes2Bitmap(picture);
             m.Save(path);
             return 0;
