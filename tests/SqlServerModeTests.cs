@@ -1,0 +1,59 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using Xunit;
+
+namespace DataLayer
+{
+    public class SqlServerModeTests
+    {
+        static readonly SqlServer.Server Server = new SqlServer.Server(0);
+
+        public static string Connection(string database) =>
+            "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=x";
+
+        static DataLayer NewDatabase() => new DataLayer(Connection("T" + Guid.NewGuid().ToString("N")), false, true, "5.5.70", "");
+
+        [Fact]
+        public void QueriesRunOnServer()
+        {
+            DataLayer data = NewDatabase();
+
+            data.InsertQuery("CREATE TABLE Plates (id int, plate nvarchar(max))");
+            Assert.Equal(0, data.InsertQuery("INSERT INTO Plates VALUES (1, 'AA-00-01')"));
+            data.InsertQuery("INSERT INTO Plates VALUES (2, 'AA-00-02')", "id");
+            Assert.Equal(2, data.SelectQuery("SELECT * FROM Plates").Rows.Count);
+            Assert.Equal(0, data.UpateQuery("UPDATE Plates SET plate = 'BB-11-22' WHERE id = 2"));
+            Assert.Equal(0, data.DeleteQuery("DELETE FROM Plates WHERE id = 1"));
+            DataRowCollection rows = data.SelectQuery("SELECT id, plate FROM Plates").Rows;
+            Assert.Equal(1, rows.Count);
+            Assert.Equal(2L, rows[0]["id"]);
+            Assert.Equal("BB-11-22", rows[0]["plate"]);
+
+            Assert.Null(data.SelectQuery("SELECT * FROM Missing"));
+            Assert.Equal((int)DataLayer.QueryResult.ERROR, data.InsertQuery("INSERT INTO Missing VALUES (1)"));
+        }
+
+        [Fact]
+        public void PreparedCommandsRun()
+        {
+            DataLayer data = NewDatabase();
+            data.InsertQuery("CREATE TABLE Visitors (name nvarchar(50), photo varbinary(max))");
+
+            SqlCommand insert = new SqlCommand("INSERT INTO Visitors VALUES (@name, @photo)");
+            insert.Parameters.AddWithValue("@name", "Ana");
+            insert.Parameters.AddWithValue("@photo", new byte[] { 1, 2, 3 });
+            Assert.Equal(1, data.ExecuteNonQuery(insert));
+            Assert.Equal(new byte[] { 1, 2, 3 }, data.SelectQuery("SELECT photo FROM Visitors WHERE name = 'Ana'").Rows[0][0]);
+
+            using (SqlConnection connection = new SqlConnection(Connection(data.GetDatabaseName())))
+            {
+                connection.Open();
+                SqlCommand update = new SqlCommand("UPDATE Visitors SET name = @name WHERE name = 'Ana'", connection);
+                update.Parameters.AddWithValue("@name", "Rui");
+                Assert.Equal(0, data.InsertCommandQuery(update));
+                Assert.Equal(-1, data.InsertCommandQuery(update));
+            }
+        }
+    }
+}
