@@ -85,19 +85,19 @@ namespace DataLayer
 
             if (option == 0)//CREATION SCRIPT
             {
-                sqlInfo = new FileInfo(path + "\\Database\\sql.sql");
+                sqlInfo = new FileInfo(Path.Combine(path, "Database", "sql.sql"));
             }
             else if (option == 1) //DATA SCRIPT
             {
-                sqlInfo = new FileInfo(path + "\\Database\\data.sql");
+                sqlInfo = new FileInfo(Path.Combine(path, "Database", "data.sql"));
             }
             else if (option == 2)//COUNTRY DATA
             {
-                sqlInfo = new FileInfo(path + "\\Database\\PT_data.sql");
+                sqlInfo = new FileInfo(Path.Combine(path, "Database", "PT_data.sql"));
             }
             else if(option == 3)
             {
-                sqlInfo = new FileInfo(path + "\\Database\\update.sql");
+                sqlInfo = new FileInfo(Path.Combine(path, "Database", "update.sql"));
             }
            
             try

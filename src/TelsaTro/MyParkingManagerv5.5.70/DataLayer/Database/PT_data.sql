@@ -1,0 +1,1 @@
+-- Country data for Portugal: DataLayer reads none.

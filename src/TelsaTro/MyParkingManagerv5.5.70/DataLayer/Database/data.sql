@@ -1,0 +1,1 @@
+INSERT INTO DBVersion (version) VALUES ('VERSION_NUMBER');

@@ -1,0 +1,1 @@
+-- Changes to the schema since the last version: none.
