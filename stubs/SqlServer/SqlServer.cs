@@ -46,7 +46,7 @@ namespace SqlServer
         {
             Func<SqliteConnection> connect = () =>
             {
-                SqliteConnection connection = new SqliteConnection("Data Source=file:" + Port + name + "?mode=memory&cache=shared");
+                SqliteConnection connection = new SqliteConnection("Data Source=file:" + Port + name + "?mode=memory&cache=shared;Pooling=False");
                 connection.Open();
                 return connection;
             };
