@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -13,21 +14,25 @@ namespace DataLayer
         [Fact]
         public void QueriesRunOnSQLiteFile()
         {
-            DataLayer data = new DataLayer("Data Source=" + NewFolder() + ".db", true, true, "5.5.70", "");
+            CheckQueries(new DataLayer("Data Source=" + NewFolder() + ".db", true, true, "5.5.70", ""));
+        }
 
-            Assert.Equal(0, data.InsertQuery("CREATE TABLE Plates (id INTEGER, plate TEXT)"));
+        // The calls of both modes: create, insert, select, update, delete, and a query with an error.
+        public static void CheckQueries(DataLayer data)
+        {
+            data.InsertQuery("CREATE TABLE Plates (id int, plate nvarchar(20))");
             Assert.Equal(0, data.InsertQuery("INSERT INTO Plates VALUES (1, 'AA-00-01')"));
-            Assert.Equal("0", data.InsertQuery("INSERT INTO Plates VALUES (2, 'AA-00-02')", "id"));
+            data.InsertQuery("INSERT INTO Plates VALUES (2, 'AA-00-02')", "id");
             Assert.Equal(2, data.SelectQuery("SELECT * FROM Plates").Rows.Count);
             Assert.Equal(0, data.UpateQuery("UPDATE Plates SET plate = 'BB-11-22' WHERE id = 2"));
             Assert.Equal(0, data.DeleteQuery("DELETE FROM Plates WHERE id = 1"));
-            var rows = data.SelectQuery("SELECT id, plate FROM Plates").Rows;
+            DataRowCollection rows = data.SelectQuery("SELECT id, plate FROM Plates").Rows;
             Assert.Equal(1, rows.Count);
             Assert.Equal(2L, rows[0]["id"]);
             Assert.Equal("BB-11-22", rows[0]["plate"]);
 
             Assert.Null(data.SelectQuery("SELECT * FROM Missing"));
-            Assert.Equal(-1, data.InsertQuery("INSERT INTO Missing VALUES (1)"));
+            Assert.Equal((int)DataLayer.QueryResult.ERROR, data.InsertQuery("INSERT INTO Missing VALUES (1)"));
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
 using Xunit;
 
@@ -17,21 +16,7 @@ namespace DataLayer
         [Fact]
         public void QueriesRunOnServer()
         {
-            DataLayer data = NewDatabase();
-
-            data.InsertQuery("CREATE TABLE Plates (id int, plate nvarchar(max))");
-            Assert.Equal(0, data.InsertQuery("INSERT INTO Plates VALUES (1, 'AA-00-01')"));
-            data.InsertQuery("INSERT INTO Plates VALUES (2, 'AA-00-02')", "id");
-            Assert.Equal(2, data.SelectQuery("SELECT * FROM Plates").Rows.Count);
-            Assert.Equal(0, data.UpateQuery("UPDATE Plates SET plate = 'BB-11-22' WHERE id = 2"));
-            Assert.Equal(0, data.DeleteQuery("DELETE FROM Plates WHERE id = 1"));
-            DataRowCollection rows = data.SelectQuery("SELECT id, plate FROM Plates").Rows;
-            Assert.Equal(1, rows.Count);
-            Assert.Equal(2L, rows[0]["id"]);
-            Assert.Equal("BB-11-22", rows[0]["plate"]);
-
-            Assert.Null(data.SelectQuery("SELECT * FROM Missing"));
-            Assert.Equal((int)DataLayer.QueryResult.ERROR, data.InsertQuery("INSERT INTO Missing VALUES (1)"));
+            SQLiteModeTests.CheckQueries(NewDatabase());
         }
 
         [Fact]
