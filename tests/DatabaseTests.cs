@@ -13,7 +13,7 @@ namespace DataLayer
 
         static DataLayer Created()
         {
-            DataLayer data = new DataLayer(SqlServerModeTests.Connection("P" + Guid.NewGuid().ToString("N")), false, true, "5.5.70", "");
+            DataLayer data = SqlServerModeTests.NewDatabase();
             data.CheckDatabaseVersion("5.5.70", Output);
             return data;
         }

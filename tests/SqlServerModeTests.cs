@@ -11,7 +11,7 @@ namespace DataLayer
         public static string Connection(string database) =>
             "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=x";
 
-        static DataLayer NewDatabase() => new DataLayer(Connection("T" + Guid.NewGuid().ToString("N")), false, true, "5.5.70", "");
+        public static DataLayer NewDatabase() => new DataLayer(Connection("T" + Guid.NewGuid().ToString("N")), false, true, "5.5.70", "");
 
         [Fact]
         public void QueriesRunOnServer()

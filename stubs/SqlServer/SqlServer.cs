@@ -17,6 +17,7 @@ namespace SqlServer
 {
     public class Server
     {
+        const string ProgramName = "SqlServer";
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         readonly TcpListener listener;
         readonly Dictionary<string, SqliteConnection> kept = new Dictionary<string, SqliteConnection>();
@@ -82,9 +83,9 @@ namespace SqlServer
                             db = Open(name);
                             Command(db, "ATTACH 'file:" + Port + "sys?mode=memory&cache=shared' AS sys").ExecuteNonQuery();
                             w.Write((byte)0xAD);
-                            w.Write((ushort)(1 + 4 + 1 + 18 + 4));
+                            w.Write((ushort)(1 + 4 + 1 + 2 * ProgramName.Length + 4));
                             w.Write(new byte[] { 1, 0x74, 0, 0, 4 });
-                            Name(w, "SqlServer");
+                            Name(w, ProgramName);
                             w.Write(new byte[] { 16, 0, 0, 0 });
                             EnvChange(w, 1, Text(name));
                             EnvChange(w, 7, Collation);
