@@ -13,7 +13,7 @@ namespace DataLayer
 
         static DataLayer Created()
         {
-            DataLayer data = SqlServerModeTests.NewDatabase();
+            DataLayer data = new DataLayer(SqlServerModeTests.Connection("T" + Guid.NewGuid().ToString("N")), false, true, "5.5.70", "");
             data.CheckDatabaseVersion("5.5.70", Output);
             return data;
         }
@@ -59,9 +59,10 @@ namespace DataLayer
             new SqlServer.Server(int.Parse(new SqlConnectionStringBuilder(configured).DataSource.Split(',')[1]));
 
             DataLayer data = new DataLayer();
+            data.CheckDatabaseVersion("5.5.70", Output);
 
             Assert.Equal("Parking", data.GetDatabaseName());
-            Assert.Equal(1L, data.SelectQuery("SELECT 1").Rows[0][0]);
+            Assert.Equal("5.5.70", data.GetDatabaseVersion());
         }
 
         [Fact]

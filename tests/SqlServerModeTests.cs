@@ -11,7 +11,12 @@ namespace DataLayer
         public static string Connection(string database) =>
             "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=x";
 
-        public static DataLayer NewDatabase() => new DataLayer(Connection("T" + Guid.NewGuid().ToString("N")), false, true, "5.5.70", "");
+        public static DataLayer NewDatabase()
+        {
+            string name = "T" + Guid.NewGuid().ToString("N");
+            new DataLayer(Connection("master"), false, true, "5.5.70", "").InsertQuery("CREATE DATABASE " + name);
+            return new DataLayer(Connection(name), false, true, "5.5.70", "");
+        }
 
         [Fact]
         public void QueriesRunOnServer()

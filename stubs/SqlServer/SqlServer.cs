@@ -1,6 +1,7 @@
 // Stand-in for Microsoft SQL Server, which no registry serves: it listens on 127.0.0.1, speaks enough TDS 7.4 for
 // SqlClient (PRELOGIN without encryption, LOGIN7, SQL batches, sp_executesql RPCs) and hands every statement to an
-// in-memory SQLite database of the catalog named at login, kept while it runs. Start it with: mono SqlServer.exe PORT
+// in-memory SQLite database of the catalog named at login (master, or one that CREATE DATABASE made), kept while it
+// runs. Start it with: mono SqlServer.exe PORT
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -80,6 +81,13 @@ namespace SqlServer
                         else if (type == 0x10) // LOGIN7: the database is at the offset and length (in characters) of bytes 68 and 70
                         {
                             string name = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), 2 * BitConverter.ToUInt16(message, 70));
+                            using (SqliteConnection sys = Open("sys"))
+                                if (name != "master" && (long)Command(sys, "SELECT COUNT(*) FROM databases WHERE name = $name COLLATE NOCASE", new Dictionary<string, object> { ["$name"] = name }).ExecuteScalar() == 0)
+                                {
+                                    Error(w, "Cannot open database \"" + name + "\" requested by the login. The login failed.");
+                                    Send(stream, reply.ToArray());
+                                    return;
+                                }
                             db = Open(name);
                             Command(db, "ATTACH 'file:" + Port + "sys?mode=memory&cache=shared' AS sys").ExecuteNonQuery();
                             w.Write((byte)0xAD);

@@ -55,7 +55,10 @@ namespace DataLayer
 
         public bool CheckDatabaseExists()
         {
-            DataTable table = this.SelectQuery(String.Format("SELECT database_id FROM sys.databases WHERE Name = '{0}'; ", GetDatabaseName()));
+            string databaseName = GetDatabaseName(), databaseConnection = _sqlConnection;
+            _sqlConnection = new SqlConnectionStringBuilder(databaseConnection) { InitialCatalog = "master" }.ConnectionString;//a database that doesn't exist can't be opened
+            DataTable table = this.SelectQuery(String.Format("SELECT database_id FROM sys.databases WHERE Name = '{0}'; ", databaseName));
+            _sqlConnection = databaseConnection;
             if (table != null && table.Rows.Count > 0)
             {
                 return true;
@@ -215,7 +218,10 @@ namespace DataLayer
                 {
                     int res;
 
-                    res = InsertQuery(string.Format("IF NOT EXISTS(SELECT * FROM sys.databases WHERE name = '{0}') CREATE DATABASE {0}; ", GetDatabaseName()));
+                    string databaseName = GetDatabaseName(), databaseConnection = _sqlConnection;
+                    _sqlConnection = new SqlConnectionStringBuilder(databaseConnection) { InitialCatalog = "master" }.ConnectionString;
+                    res = InsertQuery(string.Format("IF NOT EXISTS(SELECT * FROM sys.databases WHERE name = '{0}') CREATE DATABASE {0}; ", databaseName));
+                    _sqlConnection = databaseConnection;
                     if (res >= 0)
                     {
                         Log.Debug("success CreateDatabase");
